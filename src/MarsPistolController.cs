@@ -285,7 +285,7 @@ public class MarsPistolController : MonoBehaviour
                 }
                 else if (s < 0.02f && Slide.CurPos == HandgunSlide.SlidePos.Forward && !_isSimulatingRecoil)
                 {
-                    // Recoil aborted before any travel completed, restore ejected round and return to battery
+                    // Recoil aborted before any travel completed, restore (or eject, if a fresh round was chambered) the held round and return to battery
                     RestoreChamberRound();
                     TransitionToState(MarsState.LockedForward);
                 }
@@ -486,6 +486,15 @@ public class MarsPistolController : MonoBehaviour
     {
         if (_interceptedChamberRound != null && Handgun != null && Handgun.Chamber != null)
         {
+            if (Handgun.Chamber.IsFull)
+            {
+                // The slide has chambered a fresh round meanwhile, so the held round is ejected
+                // rather than put back over it.
+                FVRFireArmRound chamberedRound = Handgun.Chamber.GetRound();
+                ExecuteDelayedEjection();
+                Handgun.Chamber.SetRound(chamberedRound, false);
+                return;
+            }
             Handgun.Chamber.SetRound(_interceptedChamberRound, false);
             Handgun.Chamber.IsSpent = _interceptedChamberWasSpent;
             _interceptedChamberRound = null;
@@ -632,7 +641,8 @@ public class MarsPistolController : MonoBehaviour
 
     public void ResetMechanisms()
     {
-        // A round held mid-cycle goes back into the chamber before the state is reset.
+        // A round held mid-cycle goes back into the chamber, or is ejected if the chamber holds a fresh
+        // round, before the state is reset.
         RestoreChamberRound();
 
         if (Barrel != null)

@@ -141,7 +141,7 @@ public class PistolTests
     }
 
     [Fact]
-    public void RecoilBackWithoutTravel_RestoresTheHeldRound()
+    public void RecoilBackWithoutTravel_RestoresTheHeldRoundUnlessARoundWasChambered()
     {
         Start();
         Frame(-0.0024f);
@@ -150,6 +150,17 @@ public class PistolTests
         Frame(0f);
         Assert.Equal("LockedForward", State);
         Assert.True(handgun.Chamber.IsFull && handgun.Chamber.IsSpent);
+
+        // Pulled past extraction and let go: the slide chambers the fresh round first, so the held
+        // case is ejected rather than put back over it.
+        Frame(-0.04f);
+        Frame();
+        slideObject.transform.localPosition = Vector3.zero;
+        slideObject.SendMessage("Update");
+        string output = Scene.Capture(() => Frame());
+        Assert.Equal("LockedForward", State);
+        Assert.Contains("Ejected spent case", output);
+        Assert.True(handgun.Chamber.IsFull && !handgun.Chamber.IsSpent);
     }
 
     [Fact]
