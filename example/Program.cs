@@ -8,7 +8,7 @@ using UnityEngine;
 
 FVRViveHand hand = new GameObject("Hand").AddComponent<FVRViveHand>();
 
-// ---- The safety switch (J1, J2)
+// ---- The safety switch
 Console.WriteLine("== Safety switch ==");
 GameObject rifle = new GameObject("Rifle");
 ClosedBoltWeapon weapon = rifle.AddComponent<ClosedBoltWeapon>();
@@ -41,7 +41,7 @@ void ShowSwitch(string step)
     Console.WriteLine($"{step}: mode {weapon.FireSelectorModeIndex} ({weapon.FireSelector_Modes[weapon.FireSelectorModeIndex].ModeType}), switch rotation {safety.SelectorSwitch.localRotation.eulerAngles}");
 }
 
-// ---- The tilting-barrel pistol (J3 to J7)
+// ---- The tilting-barrel pistol
 Console.WriteLine();
 Console.WriteLine("== Pistol ==");
 GameObject gun = new GameObject("Pistol");
@@ -127,7 +127,7 @@ void ShowPistol(string step)
         + $"proxy {(proxy.IsFull ? "full" : "empty")} at {proxy.ProxyRound.position}, chamber {(handgun.Chamber.IsFull ? (handgun.Chamber.IsSpent ? "spent" : "live") : "empty")}, magazine {handgun.Magazine.m_numRounds}");
 }
 
-// ---- The bayonet sheath (J8)
+// ---- The bayonet sheath
 Console.WriteLine();
 Console.WriteLine("== Sheath ==");
 GameObject sheathObject = new GameObject("Sheath");
