@@ -61,8 +61,7 @@ public class SheathTrigger : MonoBehaviour
             // are in place when insertion starts.
             Sheath.Bayonet = bayonet;
             Sheath.SetCollidersIgnore(true);
-            FVRViveHand hand = bayonet.m_hand;
-            bayonet.MountToTrackForInsertion(Sheath, hand);
+            bayonet.MountToTrackForInsertion(Sheath, bayonet.m_hand);
         }
     }
 }
