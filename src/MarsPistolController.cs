@@ -5,7 +5,7 @@ using UnityEngine;
 /// MarsPistolController
 /// Universal plug-and-play recoil and cycle controller for tilting-barrel pistols
 /// (e.g., MARS Auto-9 and complex designs like the Webley-Fosbery MARS).
-/// Coordinates kinematic reward of slide impact with the barrel translation,
+/// Coordinates the slide's rearward kinematics with the barrel translation,
 /// elevator cartridge lift, and slide forward chambering.
 /// </summary>
 public class MarsPistolController : MonoBehaviour
@@ -135,11 +135,11 @@ public class MarsPistolController : MonoBehaviour
     private bool _isSimulatingRecoil = false;
 
     // Interception state variables to prevent native ejection races during recoil
-    private FVRFireArmRound _interceptedChamberRound = null;
     /// <summary>
-    /// While this holds a round, the chamber is empty. The round goes back through delayed ejection
-    /// or restore, and both clear this field so it is handled once.
+    /// While this holds a round, that round is out of the chamber. It goes back through delayed
+    /// ejection or restore, and both clear this field so it is handled once.
     /// </summary>
+    private FVRFireArmRound _interceptedChamberRound = null;
     private bool _interceptedChamberWasSpent = false;
 
     private void Awake()
@@ -273,7 +273,7 @@ public class MarsPistolController : MonoBehaviour
                 {
                     if (EnableDebugLogging)
                     {
-                        Debug.Log($"[MarsPistolController] Full rear recoil reached. Locking bolt rearward and releasing barrel forward.");
+                        Debug.Log("[MarsPistolController] Full rear recoil reached. Locking bolt rearward and releasing barrel forward.");
                     }
                     ApplyBoltTransform(1.0f);
                     // The slide catch is forced up here and again every frame in the next two
